@@ -1,6 +1,7 @@
 // Test set-up: points the program at this machine's stand-ins (stubs/bin) and at a throw-away data
 // folder, and runs window tests on an STA thread with a WinForms message loop.
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -55,20 +56,36 @@ static class Env
         return p;
     }
 
-    /// <summary>Opens the main window as Program.Main does and runs body on its UI thread.</summary>
+    // Mono's WindowsFormsSynchronizationContext posts every await's continuation to the thread
+    // that first made one, so all windows run on one UI thread that lives as long as the tests.
+    static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+    static readonly Thread uiThread = StartUiThread();
+
+    static Thread StartUiThread()
+    {
+        Thread t = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (Action a in ui.GetConsumingEnumerable()) a();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA); t.Start();
+        return t;
+    }
+
+    /// <summary>Opens the main window as Program.Main does and runs body on the UI thread.</summary>
     public static void Window(Action<MainForm> body)
     {
         Exception err = null;
-        Thread t = new Thread(() =>
+        using (ManualResetEventSlim done = new ManualResetEventSlim())
         {
-            try
+            ui.Add(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                using (MainForm f = new MainForm()) { f.Show(); Until(() => false, 300); body(f); }
-            }
-            catch (Exception e) { err = e; }
-        });
-        t.SetApartmentState(ApartmentState.STA); t.Start(); t.Join();
+                try { using (MainForm f = new MainForm()) { f.Show(); Until(() => false, 300); body(f); } }
+                catch (Exception e) { err = e; }
+                done.Set();
+            });
+            done.Wait();
+        }
         if (err != null) throw new Exception("UI test failed", err);
     }
 

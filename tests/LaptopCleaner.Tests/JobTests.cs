@@ -174,7 +174,7 @@ public class JobTests
         Assert.Null(Quarantine.Add(p, "test"));
         Assert.False(File.Exists(p));
         QItem q = Quarantine.List().Single(i => i.OriginalPath == p);
-        Assert.Null(Quarantine.Restore(q));
+        Assert.Equal(p, Quarantine.Restore(q));
         Assert.Equal(before, File.ReadAllBytes(p));
     }
 
