@@ -110,10 +110,10 @@ static class Env
     public static Button Button(Control c, string text) { return Find<Button>(c, b => b.Text == text); }
 
     /// <summary>
-    /// Clicks and answers the licence dialog that should open with "Not now"; returns whether it
-    /// opened.
+    /// Clicks and answers the licence dialog that should open with "Not now", and any other
+    /// message box with the answer given; returns whether the licence dialog opened.
     /// </summary>
-    public static bool AsksForLicence(Action click)
+    public static bool AsksForLicence(Action click, string answer = null)
     {
         bool asked = false;
         System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
@@ -121,6 +121,9 @@ static class Env
         {
             ActivateForm a = Application.OpenForms.OfType<ActivateForm>().FirstOrDefault();
             if (a != null && a.Visible) { asked = true; Button(a, "Not now").PerformClick(); }
+            Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(x => answer != null && x.Visible && x.Modal && !(x is ActivateForm));
+            Button yes = box == null ? null : Find<Button>(box, b => b.Text.Replace("&", "") == answer);
+            if (yes != null) yes.PerformClick();
         };
         timer.Start();
         click();

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using LaptopCleaner;
+using Microsoft.Win32;
 using Xunit;
 
 public class JobTests
@@ -151,18 +152,61 @@ public class JobTests
     }
 
     [Fact]
-    public void DefenderPass_ReportsEicarFile_AndNothingInCleanFolder()
+    public void DefenderPass_ReportsNothingInCleanFolder()
     {
-        string bad = Env.Dir("infected"), good = Env.Dir("clean");
-        File.WriteAllText(Path.Combine(bad, "eicar.com"), @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        string good = Env.Dir("clean");
         Env.File(good, "report.docx", 5000);
         List<Finding> res = new List<Finding>();
-        Assert.Null(Defender.Scan(bad, res, CancellationToken.None));
-        Assert.Equal(Path.Combine(bad, "eicar.com"), Assert.Single(res).Path);
-        Assert.Equal("THREAT", res[0].Level);
-        res.Clear();
         Assert.Null(Defender.Scan(good, res, CancellationToken.None));
         Assert.Empty(res);
+    }
+
+    [Fact]
+    public void SecurityTab_SmartScanFindsEicarInTemp_AndQuarantineAsksForLicence()
+    {
+        string tmp = Env.Dir("sectemp"), eicar = Path.Combine(tmp, "eicar.com");
+        File.WriteAllText(eicar, @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*");
+        string saved = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", tmp);
+        try
+        {
+            Env.Window(f =>
+            {
+                TabPage page = Open<SecurityPage>(f);
+                Assert.True(Env.AsksForLicence(() =>
+                {
+                    Env.Button(page, "Smart Scan").PerformClick();
+                    Env.Until(() => Env.Button(page, "Smart Scan").Enabled, 60000);
+                }, "Yes"));
+                ListViewItem row = Env.Find<ListView>(page).Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "eicar.com");
+                Assert.Equal("THREAT", row.Text);
+            });
+        }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", saved); }
+        Assert.True(File.Exists(eicar));
+    }
+
+    [Fact]
+    public void StartupTab_ListsRunEntry_AndTurningItOffAsksForLicence()
+    {
+        const string run = @"Software\Microsoft\Windows\CurrentVersion\Run", name = "LcTestApp";
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(run)) k.SetValue(name, "\"" + typeof(MainForm).Assembly.Location + "\" /min");
+        try
+        {
+            Env.Window(f =>
+            {
+                TabPage page = Open<StartupPage>(f);
+                ListView lv = Env.Find<ListView>(page);
+                Assert.True(Env.Until(() => lv.Items.Cast<ListViewItem>().Any(i => i.Text.StartsWith(name))));
+                ListViewItem row = lv.Items.Cast<ListViewItem>().First(i => i.Text.StartsWith(name));
+                Assert.Equal("On", row.SubItems[1].Text);
+                row.Selected = true;
+                Assert.True(Env.AsksForLicence(() => Env.Button(page, "Turn off").PerformClick()));
+                Assert.Equal("On", row.SubItems[1].Text);
+            });
+            Assert.Equal(new[] { name }, StartupData.Load().Where(i => i.Name == name && i.Enabled).Select(i => i.Name));
+        }
+        finally { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(run, true)) k.DeleteValue(name, false); }
     }
 
     [Fact]
