@@ -198,10 +198,12 @@ namespace LaptopCleaner
         MessageBox.Show(this, "Couldn't change the weekly clean-up:\n\n" + err, "DORTATIA PC Cleaner", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         // reflect the real state - it may in fact be scheduled from a previous setup
         DayOfWeek d; int h;
-        // Re-reads the stored schedule on the UI thread so the checkbox matches what is really
-        // saved.
+        // Re-reads the stored schedule on the UI thread so the checkbox, day and hour match what
+        // is really saved.
         bool cur = AutoClean.GetSchedule(out d, out h);
-        autoLoading = true; autoChk.Checked = cur; autoLoading = false;
+        autoLoading = true; autoChk.Checked = cur;
+        if (cur) { dayBox.SelectedItem = d; hourBox.SelectedIndex = h; }
+        autoLoading = false;
       }
       UpdateAutoStatus();
     }

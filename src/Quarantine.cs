@@ -1,7 +1,7 @@
 /*
  * Quarantines a file by XOR-scrambling it with a repeating key into a .qtn data file under the
- * local application-data folder, deleting the original, and only then writing a .info text file of
- * Key=Value lines with the original path, reason, date and size. Both files are named by the same
+ * local application-data folder, writing a .info text file of Key=Value lines with the original
+ * path, reason, date and size, and only then deleting the original. Both files are named by the same
  * random id, so every operation depends on the pair staying together. List rebuilds QItem records
  * from the .info files, Restore runs the same XOR copy back out and then removes the pair, and
  * Purge removes expired pairs. QuarantineForm shows List's result, keeps each QItem in its row's
@@ -87,7 +87,7 @@ namespace LaptopCleaner
             {
                 // Read it - open for read only, so we never modify the evidence - and write a
                 // scrambled copy.  The scrambling is what makes it unusable; the original is
-                // removed right after.
+                // removed once the .info is written too.
                 using (var from = new FileStream(Native.IoPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 using (var to = new FileStream(DataFile(id), FileMode.CreateNew, FileAccess.Write))
                 {
@@ -95,32 +95,34 @@ namespace LaptopCleaner
                     size = from.Length;
                     Copy(from, to);
                 }
+                // The .info is written before the original is deleted, and List accepts only items
+                // whose .info has a Path line and whose .qtn exists. Line breaks in the reason
+                // become spaces because each key must stay on one line, and the date uses the
+                // round-trip "o" format so List can parse it back with RoundtripKind.
+                File.WriteAllLines(InfoFile(id), new[]
+                {
+                    "Path=" + path,
+                    "Reason=" + (reason ?? "").Replace('\r', ' ').Replace('\n', ' '),
+                    "Date=" + DateTime.Now.ToString("o", CultureInfo.InvariantCulture),
+                    "Size=" + size.ToString(CultureInfo.InvariantCulture)
+                });
             }
             catch (Exception e)
             {
-                // A failed read can leave a partial .qtn, so it is removed before the message is
-                // returned; no .info exists yet, so nothing else needs cleaning up.
+                // A failed read or write (a full disk, say) can leave a partial .qtn or .info, so
+                // both are removed before the message is returned; the original is still in place.
                 TryDelete(DataFile(id));
+                TryDelete(InfoFile(id));
                 return e is UnauthorizedAccessException ? "access denied" : e.Message;
             }
-            // The original is deleted only after the scrambled copy is complete and closed; if
-            // that delete fails, the copy is discarded and the original stays where it was.
+            // The original is deleted only after the scrambled copy and the .info are complete and
+            // closed; if that delete fails, both are discarded and the original stays where it was.
             if (!Native.Delete(path))
             {
                 TryDelete(DataFile(id));
+                TryDelete(InfoFile(id));
                 return "the file is in use or protected";
             }
-            // The .info is written last, and List accepts only items whose .info has a Path line
-            // and whose .qtn exists. Line breaks in the reason become spaces because each key must
-            // stay on one line, and the date uses the round-trip "o" format so List can parse it
-            // back with RoundtripKind.
-            File.WriteAllLines(InfoFile(id), new[]
-            {
-                "Path=" + path,
-                "Reason=" + (reason ?? "").Replace('\r', ' ').Replace('\n', ' '),
-                "Date=" + DateTime.Now.ToString("o", CultureInfo.InvariantCulture),
-                "Size=" + size.ToString(CultureInfo.InvariantCulture)
-            });
             return null;
         }
 

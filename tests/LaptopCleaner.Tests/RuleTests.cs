@@ -107,4 +107,31 @@ public class RuleTests
         Assert.Equal(100, new FileInfo(Path.Combine(dir, "setup (restored).exe")).Length);
         Assert.Equal(50, new FileInfo(p).Length);
     }
+
+    [Fact]
+    public void Quarantine_OnAFullDisk_KeepsTheOriginal_AndReturnsAnError()
+    {
+        // The quarantine folder lies on a 64 KiB tmpfs that the scrambled copy of a 64 KiB file
+        // fills, so writing the .info file fails.
+        string full = Env.Dir("full"), dir = Env.Dir("q3");
+        string p = Env.File(dir, "big.exe", 65536);
+        System.Diagnostics.Process mount = System.Diagnostics.Process.Start("mount", "-t tmpfs -o size=64k tmpfs " + full);
+        mount.WaitForExit();
+        Assert.Equal(0, mount.ExitCode);
+        string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        try
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", full);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", full);
+            Assert.NotNull(Quarantine.Add(p, "test"));
+            Assert.True(File.Exists(p));
+            Assert.Empty(Directory.GetFiles(full, "*", SearchOption.AllDirectories));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", data);
+            System.Diagnostics.Process.Start("umount", full).WaitForExit();
+        }
+    }
 }
