@@ -364,23 +364,23 @@ namespace LaptopCleaner
                 }
 
                 // Size of each folder = size of the files directly in it + everything beneath.
-                foreach (string D in dirs) { long v; dir.TryGetValue(D, out v); tot[D] = v; long cv; cnt.TryGetValue(D, out cv); cnt[D] = cv; }
+                foreach (string d in dirs) { long v; dir.TryGetValue(d, out v); tot[d] = v; long cv; cnt.TryGetValue(d, out cv); cnt[d] = cv; }
                 HashSet<string> isroot = new HashSet<string>(roots, StringComparer.OrdinalIgnoreCase);
                 // Longest paths go first, so each folder has already absorbed its descendants
                 // before it is added to its parent; C:\A\B (5 MB) folds into C:\A (3 MB direct, 8
                 // MB total) before C:\A folds into C:.
-                foreach (string D in dirs.OrderByDescending(x => x.Length))
+                foreach (string d in dirs.OrderByDescending(x => x.Length))
                 {
                     // Roots are never folded upward; for "C:", ParentDir returns "C:" itself,
                     // which would double its total.
-                    if (isroot.Contains(D)) continue;
-                    string p = ParentDir(D);
+                    if (isroot.Contains(d)) continue;
+                    string p = ParentDir(d);
                     // A folder whose parent was never recorded does not feed any total.
                     if (!tot.ContainsKey(p)) continue;
-                    tot[p] += tot[D]; cnt[p] += cnt[D];
+                    tot[p] += tot[d]; cnt[p] += cnt[d];
                     List<string> kl;
                     if (!kids.TryGetValue(p, out kl)) kids[p] = kl = new List<string>();
-                    kl.Add(D);
+                    kl.Add(d);
                 }
             });
 
