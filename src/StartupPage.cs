@@ -51,13 +51,13 @@ namespace LaptopCleaner
             enableBtn.Click += delegate { SetSelected(true); };
             var loc = UI.Secondary("Open file location");
             loc.Click += delegate { ShowLocation(); };
-            var doNot = UI.Secondary("What is this? (search online)");
-            doNot.Click += delegate { SearchOnline(); };
+            var search = UI.Secondary("What is this? (search online)");
+            search.Click += delegate { SearchOnline(); };
             removeBtn = UI.DangerBtn("Remove broken entry");
             removeBtn.Click += delegate { RemoveBroken(); };
             var refresh = UI.Secondary("Refresh");
             refresh.Click += delegate { Reload(); };
-            bar.Controls.AddRange(new Control[] { disableBtn, enableBtn, loc, doNot, removeBtn, refresh });
+            bar.Controls.AddRange(new Control[] { disableBtn, enableBtn, loc, search, removeBtn, refresh });
 
             lv = UI.List();
             lv.Columns.Add("App", UI.S(230));
