@@ -79,10 +79,8 @@ namespace LaptopCleaner
             Padding = new Padding(UI.S(16), UI.S(10), UI.S(16), UI.S(12));
 
             // Scan bar
-            var bar = UI.Bar();
-            // Inside this constructor "bar" is the local scan-bar panel; the progress bar field
-            // must be reached as this.bar.
-            bar.Controls.Add(UI.Lbl("Look in:", 9.0f, FontStyle.Regular, UI.Ink));
+            var scanBar = UI.Bar();
+            scanBar.Controls.Add(UI.Lbl("Look in:", 9.0f, FontStyle.Regular, UI.Ink));
             folder = new TextBox { Width = UI.S(330), Text = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                                    Margin = new Padding(0, UI.S(5), UI.S(6), 0) };
             var browse = UI.Secondary("Browse..."); browse.Click += (s, e) => Browse();
@@ -92,7 +90,7 @@ namespace LaptopCleaner
             new ToolTip().SetToolTip(whole, "Search every drive on this PC");
             scanBtn = UI.Primary("Find " + kind.ToLower()); scanBtn.Click += (s, e) => Scan();
             stopBtn = UI.Secondary("Stop"); stopBtn.Enabled = false; stopBtn.Click += (s, e) => { if (cts != null) cts.Cancel(); };
-            bar.Controls.AddRange(new Control[] { folder, browse, whole, scanBtn, stopBtn });
+            scanBar.Controls.AddRange(new Control[] { folder, browse, whole, scanBtn, stopBtn });
 
             // Options bar
             var opt = UI.Bar();
@@ -147,7 +145,7 @@ namespace LaptopCleaner
             act.Controls.AddRange(new Control[] { openBtn, showBtn, delBtn });
 
             // Progress
-            this.bar = UI.Busy();
+            bar = UI.Busy();
             // Every 250 ms the summary shows the running count while a scan is in progress.
             tick = new System.Windows.Forms.Timer { Interval = 250 };
             tick.Tick += (s, e) => summary.Text = "Searching...  " + Interlocked.Read(ref found).ToString("N0") + " " + kind.ToLower() + " found so far";
@@ -156,11 +154,11 @@ namespace LaptopCleaner
             // decides which bars sit outermost and what space the list is left.
             Controls.Add(lv);
             Controls.Add(prev);
-            Controls.Add(this.bar);
+            Controls.Add(bar);
             Controls.Add(act);
             Controls.Add(summary);
             Controls.Add(opt);
-            Controls.Add(bar);
+            Controls.Add(scanBar);
         }
 
         void Browse()
