@@ -246,10 +246,9 @@ namespace LaptopCleaner
                     // when an error is returned. Exit codes 0 and 2 both count as success.
                     if (pr.ExitCode != 0 && pr.ExitCode != 2)
                     {
-                        string[] ls = output.Split('\n');
                         // The error detail is the last non-blank output line, falling back to the
                         // exit code.
-                        string detail = ls.Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
+                        string detail = output.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.Length > 0);
                         return "Microsoft Defender could not scan (" + (detail ?? ("code " + pr.ExitCode)) +
                                "). If you use another antivirus, run its scan instead.";
                     }

@@ -119,8 +119,7 @@ namespace LaptopCleaner
                 Path.Combine(Local, @"Spotify\Data"), Path.Combine(Roaming, @"Zoom\data\Cache"), Path.Combine(Roaming, @"Slack\Cache"), Path.Combine(Roaming, @"Slack\Code Cache"),
                 Path.Combine(Local, @"pip\cache"), Path.Combine(Local, @"npm-cache\_cacache")));
 
-            CleanTarget inet = T("Windows web cache", "Internet cache used by Windows and older apps.", Path.Combine(Local, @"Microsoft\Windows\INetCache"));
-            list.Add(inet);
+            list.Add(T("Windows web cache", "Internet cache used by Windows and older apps.", Path.Combine(Local, @"Microsoft\Windows\INetCache")));
             CleanTarget thumbs = T("Thumbnail cache", "Small preview pictures. Windows rebuilds them when needed.", Path.Combine(Local, @"Microsoft\Windows\Explorer"));
             // This target points at the whole Explorer folder and carries the thumbcache_*.db
             // wildcard, unlike the other targets.
