@@ -525,7 +525,7 @@ namespace LaptopCleaner
             var path = it.Path; int size = UI.S(256);
             // Each selection starts its own thread, so several may run at once; the token decides
             // which result is shown.
-            var t = new System.Threading.Thread(() =>
+            var t = new Thread(() =>
             {
                 var bmp = Native.Thumbnail(path, size);
                 if (bmp == null) return;
@@ -536,7 +536,7 @@ namespace LaptopCleaner
             });
             // A background thread does not keep the process alive when the app closes.
             t.IsBackground = true;
-            t.SetApartmentState(System.Threading.ApartmentState.STA);
+            t.SetApartmentState(ApartmentState.STA);
             t.Start();
         }
     }
